@@ -64,12 +64,12 @@ namespace ConfiguraMiniPro
         static void Main(string[] args)
         {
             //Darle a logPath la dirección de la carpeta donde se guardaran los logs 
-            logPath = "Logs\\MiniProLogger " + DateTime.Now.ToShortDateString().Replace('/', '-') + ".dat";
+            logPath = Path.Combine("Logs", "MiniProLogger " + DateTime.Now.ToShortDateString().Replace('/', '-') + ".dat");
             //Revisará  que exista la dirección especificada 
             if (!Directory.Exists("Logs"))
             {
                 //Sino, La direccion se creara
-                Directory.CreateDirectory("Logs\\");
+                Directory.CreateDirectory("Logs");
             }
             //Revisara si el archivo dat para la informacion de logs existe
             if (!File.Exists(logPath))

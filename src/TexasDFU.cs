@@ -22,12 +22,43 @@ namespace ConfiguraMiniPro
 		public UInt32 ulAppStartAddr;     //Inicio de la dirección su valor es 0
 
 	};
+    //Estructura para la informacion del dispositivo, LMDFUDeviceOpen la llena por posición
+    public struct tLMDFUDeviceInfo
+    {
+        public UInt16 usVID;
+        public UInt16 usPID;
+        public UInt16 usDevice;
+        public UInt16 usDetachTimeOut;
+        public UInt16 usTransferSize;
+        public byte ucDFUAttributes;
+        public byte ucManufacturerString;
+        public byte ucProductString;
+        public byte ucSerialString;
+        public byte ucDFUInterfaceString;
+        [MarshalAs(UnmanagedType.I1)]
+        public bool bSupportsStellarisExtensions;
+        [MarshalAs(UnmanagedType.I1)]
+        public bool bDFUMode;
+        public UInt32 ulPartNumber;
+        public sbyte cRevisionMajor;
+        public sbyte cRevisionMinor;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 10)]
+        public string pcPartNumber;
+    };
+    //Códigos de error devueltos por la libreria "lmdfu.dll"
+    public enum tLMDFUErr
+    {
+        DFU_OK = 0,
+        DFU_ERR_CANT_VERIFY = -13,
+        DFU_ERR_VERIFY_FAIL = -14,
+    };
     //Estructura para el GUID
     public struct _GUID
     {
         public UInt32 Data1;
         public UInt16 Data2;
         public UInt16 Data3;
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 8)]
         public byte[] Data4;
 
     };
