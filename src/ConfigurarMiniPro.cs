@@ -63,6 +63,7 @@ namespace ConfiguraMiniPro
             {
                 return (Err.INCUBATOR_NOT_FOUND_ERROR);
             }
+            //Si no se pueden leer los parametros, la incubadora no responde
             Err resultado = Err.INCUBATOR_NOT_RESPONSE;
             try
             {
