@@ -73,10 +73,11 @@ namespace ConfiguraMiniPro.Tests
             ConfigurarMiniPro ventana = new ConfigurarMiniPro();
             foreach (int longitud in new[] { 3000, 1000 })
             {
-                Assert.Equal(Err.OK, ventana.CargarFirmware(Imagen(longitud)));
+                string imagen = Imagen(longitud);
+                Assert.Equal(Err.OK, ventana.CargarFirmware(imagen));
                 byte[] memoria = File.ReadAllBytes(flash);
                 Assert.Equal(0x40000, memoria.Length);
-                Assert.Equal(File.ReadAllBytes(Path.Combine(carpeta, longitud + ".bin")), memoria.Skip(0x2800).Take(longitud));
+                Assert.Equal(File.ReadAllBytes(imagen), memoria.Skip(0x2800).Take(longitud));
                 Assert.All(memoria.Skip(0x2800 + longitud), b => Assert.Equal(0xFF, b));
             }
         }
