@@ -115,7 +115,7 @@ namespace ConfiguraMiniPro
         private static extern int LMDFUErase(IntPtr phHandle, UInt32 ulStartAddr, UInt32 ulEraseLen, bool bVerify, int hwndNotify);
 
         [DllImport("lmdfu.dll", CallingConvention = CallingConvention.StdCall, ExactSpelling = true)]
-        private static extern int LMDFUIsValidImage(IntPtr phHandle, ref byte[] pcDFUImage, UInt32 ulImageLen, bool pbTivaFormat);
+        private static extern int LMDFUIsValidImage(IntPtr phHandle, byte[] pcDFUImage, UInt32 ulImageLen, bool pbTivaFormat);
 
         [DllImport("lmdfu.dll", CallingConvention = CallingConvention.StdCall, ExactSpelling = true)]
         private static extern int LMDFUDownloadBin(IntPtr phHandle, byte[] pcBinaryImage, UInt32 ulImageLen, UInt32 ulStartAddr, bool bVerify, int hwndNotify);
@@ -263,7 +263,7 @@ namespace ConfiguraMiniPro
         public int __LMDFUIsValidImage(IntPtr phHandle, ref byte[] pcDFUImage, UInt32 ulImageLen, bool pbTivaFormat)
         {
 
-            return (LMDFUIsValidImage(phHandle, ref pcDFUImage, ulImageLen, pbTivaFormat));
+            return (LMDFUIsValidImage(phHandle, pcDFUImage, ulImageLen, pbTivaFormat));
         }
     };
 }

@@ -134,13 +134,13 @@ int LMDFUDownloadBin(void *hHandle, unsigned char *pcBinaryImage, uint32_t ulIma
 }
 
 /* An image is valid when its last 16 bytes are a DFU suffix: "UFD" and the length 16 */
-int LMDFUIsValidImage(void *hHandle, unsigned char **pcDFUImage, uint32_t ulImageLen,
+int LMDFUIsValidImage(void *hHandle, unsigned char *pcDFUImage, uint32_t ulImageLen,
                       int pbTivaFormat)
 {
     const unsigned char *suffix;
     if (ulImageLen < 16)
         return DFU_ERR_INVALID_FORMAT;
-    suffix = *pcDFUImage + ulImageLen - 16;
+    suffix = pcDFUImage + ulImageLen - 16;
     if (memcmp(suffix + 8, "UFD", 3) != 0 || suffix[11] != 16)
         return DFU_ERR_INVALID_FORMAT;
     return DFU_OK;

@@ -106,6 +106,8 @@ namespace ConfiguraMiniPro.Tests
             Assert.True(dfu.psDevInfo.bDFUMode);
             byte[] imagen = new byte[16];
             Assert.Equal(-6, dfu.__LMDFUIsValidImage(dfu.lmdfuHandle, ref imagen, 16, false));
+            new byte[] { (byte)'U', (byte)'F', (byte)'D', 16 }.CopyTo(imagen, 8);
+            Assert.Equal(0, dfu.__LMDFUIsValidImage(dfu.lmdfuHandle, ref imagen, 16, false));
             Assert.Equal(0, dfu.__LMDFUDeviceClose(dfu.lmdfuHandle, false));
             Assert.Equal(-1, dfu.__LMDFUModeSwitch(dfu.lmdfuHandle));
         }
