@@ -223,15 +223,14 @@ namespace ConfiguraMiniPro
             g.Data2 = 0xAF45;
             g.Data3 = 0x4041;
             //En un arreglo de byte se le asigna los 8 bits que faltan
-            byte[] guid = { 0x99, 0x79, 0xAA, 0xFE, 0x96, 0xBF, 0x63, 0x98 };
             // Data4 carries the last eight bytes of the GUID, in order.
-            g.Data4 = guid;
+            g.Data4 = new byte[] { 0x99, 0x79, 0xAA, 0xFE, 0x96, 0xBF, 0x63, 0x98 };
            
             return (LMDFUDeviceOpenCustomized(0,
                                      ref psDevInfo,
                                      ref phHandle,
-                                     (UInt16)0x1CBE,
-                                     (UInt16)0xFF, ref g));
+                                     0x1CBE,
+                                     0xFF, ref g));
 
         }
         //Metodo __LMDFUErase de implimentación de __LMDFUErase
