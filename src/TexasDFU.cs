@@ -193,7 +193,7 @@ namespace ConfiguraMiniPro
             }
             // The two verify codes are tested first. Any other nonzero code falls through to
             // FLASH_MEMORY_WRITE_ERROR, so new specific checks must go above this one.
-            if (error != 0)
+            if (error != tLMDFUErr.DFU_OK)
             {
                 return (Err.FLASH_MEMORY_WRITE_ERROR);
             }
