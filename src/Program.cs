@@ -102,7 +102,7 @@ namespace ConfiguraMiniPro
             {
                 
                 //Agregar informacion sobre la fecha y hora 
-                File.AppendAllText(logPath, DateTime.Now.ToLocalTime().ToString() + "\t");
+                File.AppendAllText(logPath, DateTime.Now.ToString() + "\t");
                 //Agregar descripcion de la interface grafica
                 File.AppendAllText(logPath, message + Environment.NewLine);
             }
